@@ -1,0 +1,9 @@
+using System;
+
+namespace PasswordManagementServer
+{
+    internal interface IGetVersionInfo
+    {
+        void GetVersionInfo(out string displayName, out Version version);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PasswordManagementServer
+{
+    public interface IMessageProcessor
+    {
+        string Process(string incomingMessage);
+    }
+}
