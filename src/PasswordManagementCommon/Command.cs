@@ -1,0 +1,14 @@
+namespace PasswordManagementCommon
+{
+    public enum Command
+    {
+        Change,
+        CreateUser,
+        CreateResource,
+        DeleteResource,
+        DeleteUser,
+        GetPassword,
+        GetVersion,
+        SetErlangHome
+    }
+}

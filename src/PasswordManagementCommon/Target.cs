@@ -1,0 +1,9 @@
+namespace PasswordManagementCommon
+{
+    public enum Target
+    {
+        INVALID,
+        MariaDb,
+        RabbitMq
+    }
+}
