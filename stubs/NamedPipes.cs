@@ -36,12 +36,12 @@ namespace PasswordManagementServer
         /// <summary>
         /// Hands back bytes of the current line, without its '\n'; IsMessageComplete is true once the line is used up.
         /// </summary>
-        public async Task<int> ReadAsync(byte[] buffer, int offset, int count)
+        public async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
             if (_start == _end)
             {
                 _start = 0;
-                _end = await _stream.ReadAsync(_received, 0, _received.Length);
+                _end = await _stream.ReadAsync(_received, 0, _received.Length, cancellationToken);
             }
 
             var lineEnd = Array.IndexOf(_received, (byte) '\n', _start, _end - _start);

@@ -1,7 +1,7 @@
 // Stand-in for the Topshelf service host, which the package registry here does not serve: only the members
 // that Program calls. It runs the service in the console, as Topshelf's "run" does: builds it, starts it,
-// says that it is running, waits for Ctrl+C and stops it. Recovery and start mode belong to the Windows
-// service manager and do nothing here.
+// says that it is running, waits for Ctrl+C, stops it and disposes it. Recovery and start mode belong to the
+// Windows service manager and do nothing here.
 using System;
 using System.Threading;
 
@@ -44,7 +44,11 @@ namespace Topshelf
             {
                 var instance = service.Factory();
                 service.Start(instance);
-                return () => service.Stop(instance);
+                return () =>
+                {
+                    service.Stop(instance);
+                    (instance as IDisposable)?.Dispose();
+                };
             };
         }
 

@@ -1,8 +1,10 @@
 using MySql.Data.MySqlClient;
 
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 using System;
+using System.IO;
 
 using Xunit;
 
@@ -51,11 +53,32 @@ namespace PasswordManagementServer.Tests
         }
 
         [Fact]
-        public void AnUnknownUserOrTargetAnswersFalse()
+        public void AnUnknownUserOrTargetOrAMissingDatabaseAnswersFalse()
         {
+            Assert.StartsWith("False\t", _processor.Process($"CreateUser\tMariaDb\t{User}"));
             Assert.StartsWith("False\t", _processor.Process($"GetPassword\tMariaDb\t{User}"));
             Assert.StartsWith("False\t", _processor.Process($"Change\tMariaDb\t{User}"));
             Assert.StartsWith("False\t", _processor.Process($"CreateResource\tINVALID\t{Database}"));
+        }
+
+        [Fact]
+        public void AKeptUserWithoutAPasswordDoesNotStopTheStart()
+        {
+            var kept = File.ReadAllText(MessageProcessor.PasswordFilePath);
+            try
+            {
+                var store = JObject.Parse(kept);
+                store["MariaDb"][User] = null;
+                File.WriteAllText(MessageProcessor.PasswordFilePath, store.ToString());
+                using (var processor = new MessageProcessor())
+                {
+                    Assert.Equal("True\tnull", processor.Process($"GetPassword\tMariaDb\t{User}"));
+                }
+            }
+            finally
+            {
+                File.WriteAllText(MessageProcessor.PasswordFilePath, kept);
+            }
         }
 
         internal static string Password(string reply)

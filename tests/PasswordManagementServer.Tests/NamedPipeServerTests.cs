@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using System.Threading.Tasks;
 
 using Xunit;
 
@@ -48,6 +49,23 @@ namespace PasswordManagementServer.Tests
                     Assert.Equal("System.ArgumentException", (string) JObject.Parse(unknown[1])["ClassName"]);
                     Assert.StartsWith("True\t", Send("GetVersion\tRabbitMq"));
                 }
+            }
+        }
+
+        [Fact]
+        public void StopsWhileAClientIsConnected()
+        {
+            const string pipeName = "PasswordManagementServerTests";
+            var server = new NamedPipeServer(new MessageProcessor(), pipeName, Constants.PIPE_ENCODING);
+            server.Start();
+            using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+            {
+                client.Connect(10000);
+                var writer = new StreamWriter(client, new UTF8Encoding(false)) { AutoFlush = true };
+                writer.Write("GetVersion\tMariaDb\n");
+                new StreamReader(client, Constants.PIPE_ENCODING).ReadLine();
+
+                Assert.True(Task.Run(() => server.Dispose()).Wait(10000));
             }
         }
     }

@@ -17,7 +17,7 @@ namespace Client.Utilities
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            return ((string) reader.Value).ToSecureString();
+            return ((string) reader.Value)?.ToSecureString();
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

@@ -25,7 +25,7 @@ namespace PasswordManagementServer
             {
                 foreach (var value in Values)
                 {
-                    value.Dispose();
+                    value?.Dispose();
                 }
             }
         }
@@ -258,6 +258,10 @@ namespace PasswordManagementServer
                         _databaseActions.CreateUser(userName, password, resourceName, _currentValues[target][_databaseActions.AdminUserName]);
                         users.Add(userName, password);
                         WriteValuesToDisk();
+                    }
+                    else
+                    {
+                        throw new ArgumentNullException(nameof(resourceName));
                     }
 
                     break;

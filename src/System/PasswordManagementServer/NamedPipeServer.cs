@@ -89,7 +89,7 @@ namespace PasswordManagementServer
                         {
                             do
                             {
-                                var readBytes = await stream.ReadAsync(inputBuffer.Buffer, 0, inputBuffer.Buffer.Length);
+                                var readBytes = await stream.ReadAsync(inputBuffer.Buffer, 0, inputBuffer.Buffer.Length, _tokenSource.Token);
                                 if (_tokenSource.IsCancellationRequested || readBytes == 0)
                                 {
                                     return;
