@@ -22,35 +22,35 @@ namespace PasswordManagementServer
             {
                 using (var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
-                    using (var productKey = localKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
+                    using (var userDataKey = localKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
                     {
-                        if (productKey == null)
+                        if (userDataKey == null)
                         {
                             return;
                         }
 
                         // Get data for all installed product packages
-                        foreach (var netPackage in productKey.GetSubKeyNames())
+                        foreach (var netPackage in userDataKey.GetSubKeyNames())
                         {
-                            using (var components = productKey.OpenSubKey(Path.Combine(netPackage, "Components")))
+                            using (var components = userDataKey.OpenSubKey(Path.Combine(netPackage, "Components")))
                             {
                                 if (components == null)
                                 {
                                     continue;
                                 }
                                 
-                                foreach (var componentIds in components.GetSubKeyNames())
+                                foreach (var componentId in components.GetSubKeyNames())
                                 {
-                                    using (var properties = components.OpenSubKey(componentIds))
+                                    using (var properties = components.OpenSubKey(componentId))
                                     {
-                                        if (properties?.GetValueNames() is string[] fileNames)
+                                        if (properties?.GetValueNames() is string[] productCodes)
                                         {
-                                            foreach (var fileName in fileNames)
+                                            foreach (var productCode in productCodes)
                                             {
-                                                if (!(properties?.GetValue(fileName) is string installedFilePath)
+                                                if (!(properties.GetValue(productCode) is string installedFilePath)
                                                     || installedFilePath.Equals(filePath, StringComparison.CurrentCultureIgnoreCase))
                                                 {
-                                                    using (var installed = productKey.OpenSubKey(Path.Combine(netPackage, "Products", fileName, "InstallProperties")))
+                                                    using (var installed = userDataKey.OpenSubKey(Path.Combine(netPackage, "Products", productCode, "InstallProperties")))
                                                     {
                                                         var installedVersion = installed?.GetValue("DisplayVersion") as string;
                                                         if (!string.IsNullOrEmpty(installedVersion))
